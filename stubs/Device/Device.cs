@@ -29,7 +29,7 @@ namespace JALBETIX.IO.Stubs {
 			while (true) {
 				try {
 					this.Session();
-				} catch (Exception) {
+				} catch {
 					// The port was closed: wait for it to open again.
 					Thread.Sleep(10);
 				}
