@@ -49,7 +49,7 @@ namespace JALBETIX.IO.Stubs {
 			bool granted = this.password == null;
 			if (command != ACK) {
 				// A password: at most as many bytes as it has.
-				int rest = granted ? 0 : this.password.Length - 1;
+				int rest = this.password == null ? 0 : this.password.Length - 1;
 				granted = this.password == (char)command + Encoding.ASCII.GetString(this.port.Read(rest));
 			}
 			this.port.Write(granted ? ACK : NAK);
