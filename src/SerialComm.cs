@@ -149,23 +149,22 @@ namespace JALBETIX.IO {
 		public byte ReadByte() {
 			return (byte)serialCom.ReadByte();
 		}
-		public void Read(char[] buffer, int offset, int count) {
-			serialCom.Read(buffer, offset, count);
+		public int Read(char[] buffer, int offset, int count) {
+			return serialCom.Read(buffer, offset, count);
 		}
-		public void Read(byte[] buffer, int offset, int count) {
-			serialCom.Read(buffer, offset, count);
+		public int Read(byte[] buffer, int offset, int count) {
+			return serialCom.Read(buffer, offset, count);
 		}
 		public bool ReadPage(out byte[] data, int pageNum, byte offset, byte count) {
 			try {
 				byte[] commandRead = new byte[] { SerialComm.ASSCII.Read, (byte)((pageNum >> 4) & 0xFF), (byte)(((pageNum << 4) & 0xFF) + offset), count };
-				int iTimeOut = 0;
+				int iTimeOut = Environment.TickCount;
 				data = new byte[count];
 				serialCom.Write(commandRead, 0, commandRead.Length);
 				// Polls without sleeping until the 4 header bytes plus count data bytes are
-				// buffered, and gives up after 20000 polls rather than after a fixed time.
+				// buffered, and gives up when ReadTimeout has passed.
 				while (serialCom.BytesToRead - 4 < count) {//Waiting until readed all data.
-					iTimeOut++;
-					if (iTimeOut > 20000) {
+					if ((uint)(Environment.TickCount - iTimeOut) > (uint)serialCom.ReadTimeout) {
 						serialCom.Close();
 						return false;
 					}

@@ -1,6 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Text;
+using System.Threading.Tasks;
 using JALBETIX.IO.Stubs;
 using Xunit;
 
@@ -95,10 +96,10 @@ namespace JALBETIX.IO.Tests {
 			Assert.Equal("ABCD", Text(port.Read(64)));
 			port.Write(Encoding.ASCII.GetBytes("xyz"));
 			char[] text = new char[1];
-			byte[] data = new byte[1];
+			byte[] data = new byte[2];
 			Assert.Equal((byte)'x', comm.ReadByte());
 			comm.Read(text, 0, 1);
-			comm.Read(data, 0, 1);
+			Assert.Equal(1, comm.Read(data, 0, 2));
 			Assert.Equal(('y', (byte)'z'), (text[0], data[0]));
 		}
 
@@ -121,12 +122,14 @@ namespace JALBETIX.IO.Tests {
 		}
 
 		[Fact]
-		public void ReadPageFailsOnAWrongChecksum() {
+		public void ReadPageWaitsForASlowReplyAndFailsOnAWrongChecksum() {
 			PseudoTerminal port = new PseudoTerminal();
 			using SerialComm comm = Open(port.PortName);
+			Task.Delay(300).ContinueWith(_ => port.Write((byte)'W', 0x12, 0x35, 1, 0x41, 0x41, ACK));
+			Assert.True(comm.ReadPage(out byte[] data, 0x123, 5, 1));
 			// An ACK behind the reply would pass a read that took any checksum.
 			port.Write((byte)'W', 0x12, 0x35, 2, 0xF0, 0x20, 0x11, ACK);
-			Assert.False(comm.ReadPage(out byte[] data, 0x123, 5, 2));
+			Assert.False(comm.ReadPage(out data, 0x123, 5, 2));
 		}
 
 		[Fact]
