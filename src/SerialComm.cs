@@ -4,7 +4,7 @@ using System.IO.Ports;
 namespace JALBETIX.IO {
 
 	public class SerialComm : IDisposable {
-		private struct ASSCII {
+		private struct ASCII {
 			public const string Handshake = "PROGRAM";
 			public const byte STX = 0x02;
 			public const byte ACK = 0x06;
@@ -49,8 +49,8 @@ namespace JALBETIX.IO {
 			// and fails at once.
 			for (int i = 0; i < 3; i++) {
 				try {
-					serialCom.Write(SerialComm.ASSCII.Handshake);
-					if (serialCom.ReadByte() == SerialComm.ASSCII.ACK) {
+					serialCom.Write(SerialComm.ASCII.Handshake);
+					if (serialCom.ReadByte() == SerialComm.ASCII.ACK) {
 						return true;
 					}
 					serialCom.Close();
@@ -64,7 +64,7 @@ namespace JALBETIX.IO {
 		public DeviceInfo ReadDeviceInfo() {
 			try {
 				DeviceInfo info = new DeviceInfo();
-				serialCom.Write(new byte[] { SerialComm.ASSCII.STX }, 0, 1);
+				serialCom.Write(new byte[] { SerialComm.ASCII.STX }, 0, 1);
 				// Eight bytes: the first six form Model, the last two Range, and 0xFF bytes are
 				// skipped.
 				for (int i = 0; i < 8; i++) {
@@ -90,7 +90,7 @@ namespace JALBETIX.IO {
 		public bool SecureAccess(string password) {
 			try {
 				serialCom.Write(password);
-				if (serialCom.ReadByte() == SerialComm.ASSCII.ACK) {
+				if (serialCom.ReadByte() == SerialComm.ASCII.ACK) {
 					return true;
 				}
 				serialCom.Close();
@@ -102,8 +102,8 @@ namespace JALBETIX.IO {
 		}
 		public bool AnonymousAccess() {
 			try {
-				serialCom.Write(new byte[] { SerialComm.ASSCII.ACK }, 0, 1);
-				if (serialCom.ReadByte() == SerialComm.ASSCII.ACK) {
+				serialCom.Write(new byte[] { SerialComm.ASCII.ACK }, 0, 1);
+				if (serialCom.ReadByte() == SerialComm.ASCII.ACK) {
 					return true;
 				}
 				serialCom.Close();
@@ -130,11 +130,11 @@ namespace JALBETIX.IO {
 			try {
 				// Address: page high bits first, then the page's low nibble shifted up plus
 				// offset, so page 0x123 with offset 5 gives 0x12, 0x35.
-				byte[] commandWrite = new byte[] { SerialComm.ASSCII.ACK, SerialComm.ASSCII.Write, (byte)((pageNum >> 4) & 0xFF), (byte)(((pageNum << 4) & 0xFF) + offset), (byte)data.Length };
+				byte[] commandWrite = new byte[] { SerialComm.ASCII.ACK, SerialComm.ASCII.Write, (byte)((pageNum >> 4) & 0xFF), (byte)(((pageNum << 4) & 0xFF) + offset), (byte)data.Length };
 				serialCom.Write(commandWrite, 0, commandWrite.Length);
 				serialCom.Write(data, 0, data.Length);
 				serialCom.Write(new byte[] { GetCheckSum(data) }, 0, 1);
-				if (serialCom.ReadByte() == SerialComm.ASSCII.ACK) {
+				if (serialCom.ReadByte() == SerialComm.ASCII.ACK) {
 					return true;
 				}
 				serialCom.Close();
@@ -157,7 +157,7 @@ namespace JALBETIX.IO {
 		}
 		public bool ReadPage(out byte[] data, int pageNum, byte offset, byte count) {
 			try {
-				byte[] commandRead = new byte[] { SerialComm.ASSCII.Read, (byte)((pageNum >> 4) & 0xFF), (byte)(((pageNum << 4) & 0xFF) + offset), count };
+				byte[] commandRead = new byte[] { SerialComm.ASCII.Read, (byte)((pageNum >> 4) & 0xFF), (byte)(((pageNum << 4) & 0xFF) + offset), count };
 				int iTimeOut = Environment.TickCount;
 				data = new byte[count];
 				serialCom.Write(commandRead, 0, commandRead.Length);
@@ -175,8 +175,8 @@ namespace JALBETIX.IO {
 				// The checksum byte follows the data, and ReadByte here blocks up to ReadTimeout.
 				byte checksum = (byte)serialCom.ReadByte();
 				if (CheckData(data, checksum)) {
-					serialCom.Write(new byte[] { SerialComm.ASSCII.ACK }, 0, 1);
-					if ((byte)serialCom.ReadByte() == SerialComm.ASSCII.ACK) {
+					serialCom.Write(new byte[] { SerialComm.ASCII.ACK }, 0, 1);
+					if ((byte)serialCom.ReadByte() == SerialComm.ASCII.ACK) {
 						return true;
 					}
 					serialCom.Close();
@@ -197,7 +197,7 @@ namespace JALBETIX.IO {
 		#region Communication End & CheckData
 		public bool End() {
 			try {
-				serialCom.Write(new byte[] { SerialComm.ASSCII.ACK, SerialComm.ASSCII.End }, 0, 2);
+				serialCom.Write(new byte[] { SerialComm.ASCII.ACK, SerialComm.ASCII.End }, 0, 2);
 				serialCom.Close();
 				return true;
 			} catch {
