@@ -158,13 +158,13 @@ namespace JALBETIX.IO {
 		public bool ReadPage(out byte[] data, int pageNum, byte offset, byte count) {
 			try {
 				byte[] commandRead = new byte[] { SerialComm.ASCII.Read, (byte)((pageNum >> 4) & 0xFF), (byte)(((pageNum << 4) & 0xFF) + offset), count };
-				int iTimeOut = Environment.TickCount;
+				int start = Environment.TickCount;
 				data = new byte[count];
 				serialCom.Write(commandRead, 0, commandRead.Length);
 				// Polls without sleeping until the 4 header bytes plus count data bytes are
 				// buffered, and gives up when ReadTimeout has passed.
 				while (serialCom.BytesToRead - 4 < count) {//Waiting until readed all data.
-					if ((uint)(Environment.TickCount - iTimeOut) > (uint)serialCom.ReadTimeout) {
+					if ((uint)(Environment.TickCount - start) > (uint)serialCom.ReadTimeout) {
 						serialCom.Close();
 						return false;
 					}
