@@ -176,7 +176,7 @@ namespace JALBETIX.IO {
 				byte checksum = (byte)serialCom.ReadByte();
 				if (CheckData(data, checksum)) {
 					serialCom.Write(new byte[] { SerialComm.ASCII.ACK }, 0, 1);
-					if ((byte)serialCom.ReadByte() == SerialComm.ASCII.ACK) {
+					if (serialCom.ReadByte() == SerialComm.ASCII.ACK) {
 						return true;
 					}
 					serialCom.Close();
@@ -209,15 +209,14 @@ namespace JALBETIX.IO {
 		/// Sum of all bytes modulo 256: {0xF0, 0x20} gives 0x10, and empty data gives 0.
 		/// </summary>
 		private static byte GetCheckSum(byte[] data) {
-			int i = data.Length - 1;
 			byte checksum = 0;
-			for (; i >= 0; i--) {
-				checksum = (byte)(((int)checksum) + data[i]);
+			for (int i = data.Length - 1; i >= 0; i--) {
+				checksum = (byte)(checksum + data[i]);
 			}
 			return checksum;
 		}
 		public static bool CheckData(byte[] data, byte check) {
-			return SerialComm.GetCheckSum(data).Equals(check);
+			return GetCheckSum(data) == check;
 		}
 		#endregion
 	}
