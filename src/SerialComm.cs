@@ -170,7 +170,7 @@ namespace JALBETIX.IO {
 					}
 				}
 				byte[] header = new byte[4];
-				serialCom.Read(header, 0, 0X4);
+				serialCom.Read(header, 0, header.Length);
 				serialCom.Read(data, 0, count);
 				// The checksum byte follows the data, and ReadByte here blocks up to ReadTimeout.
 				byte checksum = (byte)serialCom.ReadByte();
