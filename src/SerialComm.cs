@@ -163,7 +163,7 @@ namespace JALBETIX.IO {
 				serialCom.Write(commandRead, 0, commandRead.Length);
 				// Polls without sleeping until the 4 header bytes plus count data bytes are
 				// buffered, and gives up when ReadTimeout has passed.
-				while (serialCom.BytesToRead - 4 < count) {//Waiting until readed all data.
+				while (serialCom.BytesToRead - 4 < count) {
 					if ((uint)(Environment.TickCount - start) > (uint)serialCom.ReadTimeout) {
 						serialCom.Close();
 						return false;
